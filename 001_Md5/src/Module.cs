@@ -1,0 +1,684 @@
+using std;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using ATL;
+
+internal unsafe partial class Module
+{
+    /// <summary>
+    /// Can overlap: memmove copies correctly even when source and destination ranges share bytes.
+    /// </summary>
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
+    public static extern void* memmove(void* destination, void* source, uint count);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern void ReleaseLock(_Lockit* lockit);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern _Lockit* AcquireLock(_Lockit* lockit, int kind);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int InterlockedExchange(int* target, int value);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern uint GetACP();
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int GetLocaleInfoA(uint locale, uint type, sbyte* data, int size);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern uint GetThreadLocale();
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int GetVersionExA(_OSVERSIONINFOA* versionInfo);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int MultiByteToWideChar(uint codePage, uint flags, sbyte* source, int sourceLength, ushort* target, int targetLength);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int WideCharToMultiByte(uint codePage, uint flags, ushort* source, int sourceLength, sbyte* target, int targetLength, sbyte* defaultChar, int* usedDefaultChar);
+
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
+    public static extern void* malloc(uint size);
+
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
+    public static extern void free(void* memory);
+
+    [DllImport("oleaut32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern uint SysStringByteLen(ushort* bstr);
+
+    [DllImport("oleaut32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern ushort* SysAllocStringByteLen(sbyte* source, uint length);
+
+    [DllImport("oleaut32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int VariantCopy(tagVARIANT* destination, tagVARIANT* source);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern uint GetVersion();
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int CompareStringA(uint locale, uint flags, sbyte* first, int firstLength, sbyte* second, int secondLength);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int lstrlenW(ushort* text);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int lstrcmpiA(sbyte* first, sbyte* second);
+
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
+    public static extern ushort* wcscpy(ushort* destination, ushort* source);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int lstrlenA(sbyte* text);
+
+    [DllImport("user32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern sbyte* CharLowerA(sbyte* text);
+
+    [DllImport("user32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern sbyte* CharUpperA(sbyte* text);
+
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
+    public static extern sbyte* strcat(sbyte* destination, sbyte* source);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern void delete(void* memory);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern void* @new(uint size);
+
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
+    public static extern int toupper(int character);
+
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
+    public static extern uint strlen(sbyte* text);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern uint GetEnvironmentVariableA(sbyte* name, sbyte* buffer, uint size);
+
+    [DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
+    public static extern int GetStringTypeExA(uint locale, uint infoType, sbyte* source, int sourceLength, ushort* charTypes);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern void ThrowLengthError(_String_base* value);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern void DestroyException(exception* error);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern void ReleaseObject(void* instance);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern void ThrowOutOfRange(_String_base* value);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern exception* CopyException(exception* target, exception* source);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern int RunNativeHelper(void* first, uint size, void* second);
+
+    public static void CopyChar(sbyte* left, sbyte* right)
+    {
+        *left = *right;
+    }
+
+    public static sbyte* CopyBytes(sbyte* first1, sbyte* first2, uint count)
+    {
+        return (sbyte*)memmove(first1, first2, count);
+    }
+
+    public static AllocatorBase* AssignFrom(AllocatorBase* target, AllocatorBase* other)
+    {
+        return target;
+    }
+
+    public static sbyte* GetWhat(runtime_error* error)
+    {
+        return GetCString((BasicString*)((byte*)error + 12));
+    }
+
+    /// <summary>
+    /// Moves the pointer and nulls the source, so afterwards only the target refers to it.
+    /// </summary>
+    public static _Timevec* MoveAssign(_Timevec* target, _Timevec* right)
+    {
+        *(void**)target = *(void**)right;
+        *(void**)right = null;
+        return target;
+    }
+
+    public static _Timevec* TransferFrom(_Timevec* target, _Timevec* right)
+    {
+        *(void**)target = *(void**)right;
+        *(void**)right = null;
+        return target;
+    }
+
+    public static locale* AssignLocale(locale* target, locale* right)
+    {
+        int implementation = *(int*)right;
+        *(int*)target = implementation;
+        sf(implementation);
+        return target;
+    }
+
+    public static void* InterlockedExchangePointer(void** pp, void* pNew)
+    {
+        return (void*)InterlockedExchange((int*)pp, (int)pNew);
+    }
+
+    public static uint GetSentinelValue()
+    {
+        return 3u;
+    }
+
+    public static ushort* AtlA2WHelper(ushort* lpw, sbyte* lpa, int nChars, uint acp)
+    {
+        if (lpw == null)
+        {
+            return null;
+        }
+        *lpw = 0;
+        // The output already holds an empty string, so it stays terminated even if the conversion
+        // writes nothing. Length -1 makes the source's terminator part of the conversion; nChars
+        // is the output capacity in wide characters.
+        MultiByteToWideChar(acp, 0u, lpa, -1, lpw, nChars);
+        return lpw;
+    }
+
+    public static sbyte* AtlW2AHelper(sbyte* lpa, ushort* lpw, int nChars, uint acp)
+    {
+        if (lpa == null)
+        {
+            return null;
+        }
+        *lpa = 0;
+        // Same rule as AtlA2WHelper: empty result first, terminator included, nChars is the output
+        // capacity in bytes.
+        WideCharToMultiByte(acp, 0u, lpw, -1, lpa, nChars, null, null);
+        return lpa;
+    }
+
+    public static CAtlException* AssignHResult(CAtlException* exception, int hr)
+    {
+        *(int*)exception = hr;
+        return exception;
+    }
+
+    public static void* AllocateMemory(uint nBytes)
+    {
+        return malloc(nBytes);
+    }
+
+    public static void FreeMemory(void* p)
+    {
+        free(p);
+    }
+
+    public static CComBSTR* AssignBstr(CComBSTR* target, CComBSTR* src)
+    {
+        ushort* source = *(ushort**)src;
+        // Copies by byte length rather than up to the first null, so embedded nulls and odd byte
+        // counts survive.
+        ushort* copy = source == null ? null : SysAllocStringByteLen((sbyte*)source, SysStringByteLen(source));
+        *(ushort**)target = copy;
+        // A null copy counts as failure only when there was a source, since a null source rightly
+        // yields null.
+        if (source != null && copy == null)
+        {
+            sr(-2147024882);
+        }
+        return target;
+    }
+
+    public static ushort* CopyBstr(CComBSTR* bstr)
+    {
+        ushort* source = *(ushort**)bstr;
+        if (source == null)
+        {
+            return null;
+        }
+        return SysAllocStringByteLen((sbyte*)source, SysStringByteLen(source));
+    }
+
+    public static bool IsEmpty(CComBSTR* bstr)
+    {
+        return *(ushort**)bstr == null;
+    }
+
+    /// <summary>
+    /// The type field is zeroed first because VariantCopy clears the destination before copying,
+    /// and it must not release whatever bytes were there.
+    /// </summary>
+    public static CComVariant* AssignVariant(CComVariant* target, CComVariant* varSrc)
+    {
+        *(short*)target = 0;
+        int hr = VariantCopy((tagVARIANT*)target, (tagVARIANT*)varSrc);
+        // On failure the variant gets type 10 and the failing result code is stored at offset 8.
+        if (hr < 0)
+        {
+            *(short*)target = 10;
+            *(int*)((byte*)target + 8) = hr;
+        }
+        return target;
+    }
+
+    public static int CopyVariant(CComVariant* target, tagVARIANT* pSrc)
+    {
+        return VariantCopy((tagVARIANT*)target, pSrc);
+    }
+
+    public static void CopyVariantChecked(CComVariant* target, tagVARIANT* pSrc)
+    {
+        int hr = VariantCopy((tagVARIANT*)target, pSrc);
+        if (hr < 0)
+        {
+            *(short*)target = 10;
+            *(int*)((byte*)target + 8) = hr;
+        }
+    }
+
+    /// <summary>
+    /// Ownership moves: the source is left null and the target holds the handle. Any handle the
+    /// target held before is overwritten, not closed.
+    /// </summary>
+    public static CHandle* TransferHandle(CHandle* target, CHandle* source)
+    {
+        *(void**)target = null;
+        void* handle = *(void**)source;
+        *(void**)source = null;
+        *(void**)target = handle;
+        return target;
+    }
+
+    /// <summary>
+    /// Overwrites without closing any handle already held.
+    /// </summary>
+    public static void AttachHandle(CHandle* target, void* handle)
+    {
+        *(void**)target = handle;
+    }
+
+    public static void* DetachHandle(CHandle* source)
+    {
+        void* handle = *(void**)source;
+        *(void**)source = null;
+        return handle;
+    }
+
+    /// <summary>
+    /// Same transfer rule as TransferHandle: the key is left null and any earlier target key is
+    /// overwritten, not closed.
+    /// </summary>
+    public static CRegKey* TransferRegKey(CRegKey* target, CRegKey* key)
+    {
+        *(HKEY__**)target = null;
+        HKEY__* handle = *(HKEY__**)key;
+        *(HKEY__**)key = null;
+        *(HKEY__**)target = handle;
+        return target;
+    }
+
+    public static HKEY__* DetachKey(CRegKey* key)
+    {
+        HKEY__* handle = *(HKEY__**)key;
+        *(HKEY__**)key = null;
+        return handle;
+    }
+
+    public static void AttachKey(CRegKey* key, HKEY__* hKey)
+    {
+        *(HKEY__**)key = hKey;
+    }
+
+    /// <summary>
+    /// The GetVersion test runs once and its result is reused by later calls. Bit 31 is set on
+    /// non-NT Windows, which selects pfnWin9x. The pointer is published with an interlocked
+    /// exchange so other threads never read a half-written value.
+    /// </summary>
+    public static void SelectThunk(void** ppThunk, void* pfnWin9x, void* pfnNT)
+    {
+        if ((lq & 1u) == 0u)
+        {
+            lq |= 1u;
+            lo = (GetVersion() >> 31 & 1u) != 0u;
+        }
+        void* thunk = lo ? pfnWin9x : pfnNT;
+        InterlockedExchange((int*)ppThunk, (int)thunk);
+    }
+
+    /// <summary>
+    /// Zeroes the two-word bit count and loads the standard MD5 initial chaining values into words
+    /// 0 to 3.
+    /// </summary>
+    public static void E435OKInit(E435OK_CTX* context)
+    {
+        uint* words = (uint*)context;
+        words[5] = 0u;
+        words[4] = 0u;
+        words[0] = 0x67452301u;
+        words[1] = 0xEFCDAB89u;
+        words[2] = 0x98BADCFEu;
+        words[3] = 0x10325476u;
+    }
+
+    /// <summary>
+    /// Context layout as used here: four state words, a 64-bit bit count split low (words[4]) and
+    /// high (words[5]), then the pending-block buffer at byte 24. inputLen is in bytes.
+    /// </summary>
+    public static void E435OKUpdate(E435OK_CTX* context, byte* input, uint inputLen)
+    {
+        uint* words = (uint*)context;
+        byte* buffer = (byte*)context + 24;
+        // Bytes already pending in the buffer, 0 to 63, taken from the bit count.
+        uint index = words[4] >> 3 & 63u;
+
+        words[4] += inputLen << 3;
+        // Unsigned overflow of the low word shows up as a sum smaller than what was added; that
+        // carries one into the high word.
+        if (words[4] < inputLen << 3)
+        {
+            words[5]++;
+        }
+        // Adds the bits of inputLen * 8 that do not fit in 32 bits. Example: inputLen 0x20000000
+        // shifts to 0 in the low word and adds 1 here.
+        words[5] += inputLen >> 29;
+
+        // Example: with 10 bytes pending and inputLen 200, 54 bytes complete the buffer, full
+        // blocks start at offsets 54 and 118, and the last 18 bytes stay pending.
+        uint partLen = 64u - index;
+        uint offset;
+        if (inputLen >= partLen)
+        {
+            CopyMemory(buffer + index, input, partLen);
+            tw(words, buffer);
+            // Runs only while a whole 64-byte block remains from offset onward.
+            for (offset = partLen; offset + 63u < inputLen; offset += 64u)
+            {
+                tw(words, input + offset);
+            }
+            index = 0u;
+        }
+        else
+        {
+            offset = 0u;
+        }
+        // Leftover bytes, always fewer than 64 in total with what was pending, wait in the buffer
+        // for the next call.
+        CopyMemory(buffer + index, input + offset, inputLen - offset);
+    }
+
+    /// <summary>
+    /// Writes each word little-endian: 0x12345678 becomes 78 56 34 12. len counts bytes and is
+    /// expected to be a multiple of 4.
+    /// </summary>
+    public static void Encode(byte* output, uint* input, uint len)
+    {
+        for (uint i = 0u, j = 0u; j < len; i++, j += 4u)
+        {
+            output[j] = (byte)(input[i] & 0xFFu);
+            output[j + 1] = (byte)((input[i] >> 8) & 0xFFu);
+            output[j + 2] = (byte)((input[i] >> 16) & 0xFFu);
+            output[j + 3] = (byte)((input[i] >> 24) & 0xFFu);
+        }
+    }
+
+    /// <summary>
+    /// Inverse of Encode: bytes 78 56 34 12 become 0x12345678.
+    /// </summary>
+    public static void Decode(uint* output, byte* input, uint len)
+    {
+        for (uint i = 0u, j = 0u; j < len; i++, j += 4u)
+        {
+            output[i] = input[j] | ((uint)input[j + 1] << 8) | ((uint)input[j + 2] << 16) | ((uint)input[j + 3] << 24);
+        }
+    }
+
+    public static void CopyMemory(byte* output, byte* input, uint len)
+    {
+        for (uint i = 0u; i < len; i++)
+        {
+            output[i] = input[i];
+        }
+    }
+
+    public static void FillMemory(byte* output, int value, uint len)
+    {
+        for (uint i = 0u; i < len; i++)
+        {
+            output[i] = (byte)value;
+        }
+    }
+
+    public static void StoreByte(sbyte* t)
+    {
+        // The cast keeps the bit pattern, so -1 is stored as 255.
+        retTemp = (byte)*t;
+    }
+
+    /// <summary>
+    /// Reads exactly 16 bytes, passing each with its position; always returns 0.
+    /// </summary>
+    public static byte MDPrint(byte* digest)
+    {
+        for (uint i = 0u; i < 16u; i++)
+        {
+            Convert2Hex(digest[i], (int)i);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The target is first set to an empty string in its inline buffer: capacity 15, size 0, first
+    /// byte null.
+    /// </summary>
+    public static BasicString* AssignString(BasicString* target, BasicString* right)
+    {
+        uint* fields = (uint*)target;
+        fields[6] = 15u;
+        fields[5] = 0u;
+        *(sbyte*)(fields + 1) = 0;
+        up(target, right, 0u, uint.MaxValue);
+        return target;
+    }
+
+    /// <summary>
+    /// Offset 4 holds the text inline, or a heap pointer once the capacity in fields[6] is 16 or
+    /// more; fields[5] is the size. The pointer is freed before the capacity is reset, since the
+    /// reset makes the check fail.
+    /// </summary>
+    public static void ResetString(BasicString* value)
+    {
+        uint* fields = (uint*)value;
+        if (16u <= fields[6])
+        {
+            delete(*(void**)(fields + 1));
+        }
+        fields[6] = 15u;
+        fields[5] = 0u;
+        *(sbyte*)(fields + 1) = 0;
+    }
+
+    public static uint GetSize(BasicString* value)
+    {
+        return ((uint*)value)[5];
+    }
+
+    /// <summary>
+    /// A null pointer is not the inline address, so releasing an untouched buffer calls free with
+    /// null, which does nothing.
+    /// </summary>
+    public static SmallBuffer* Initialize(SmallBuffer* buffer)
+    {
+        *(sbyte**)buffer = null;
+        return buffer;
+    }
+
+    public static void ReleaseIfAllocated(SmallBuffer* buffer)
+    {
+        if (*(sbyte**)buffer != (sbyte*)buffer + 4)
+        {
+            FreeBuffer(buffer);
+        }
+    }
+
+    public static sbyte* GetBuffer(SmallBuffer* buffer)
+    {
+        return *(sbyte**)buffer;
+    }
+
+    /// <summary>
+    /// Up to 128 elements use the inline storage after the pointer, so that storage must hold 128
+    /// bytes; larger requests go to the heap.
+    /// </summary>
+    public static sbyte* AllocateElements(SmallBuffer* buffer, uint nElements)
+    {
+        if (nElements > 128u)
+        {
+            AllocateHeap(buffer, nElements);
+        }
+        else
+        {
+            *(sbyte**)buffer = (sbyte*)buffer + 4;
+        }
+        return *(sbyte**)buffer;
+    }
+
+    public static void ReleaseBuffer(HeapBuffer* buffer)
+    {
+        sbyte* data = *(sbyte**)buffer;
+        if (data != (sbyte*)buffer + 4)
+        {
+            free(data);
+        }
+    }
+
+    public static sbyte* GetData(HeapBuffer* buffer)
+    {
+        return *(sbyte**)buffer;
+    }
+
+    /// <summary>
+    /// Capacity 16 or more means the text lives on the heap and offset 4 holds its pointer;
+    /// otherwise the text starts at offset 4.
+    /// </summary>
+    public static sbyte* GetCString(BasicString* value)
+    {
+        if (16u <= ((uint*)value)[6])
+        {
+            return *(sbyte**)((byte*)value + 4);
+        }
+        return (sbyte*)value + 4;
+    }
+
+    /// <summary>
+    /// Frees only when _Built is set, so an unbuilt string is reset without touching its pointer.
+    /// </summary>
+    public static void ResetBuffer(BasicString* value, bool _Built)
+    {
+        uint* fields = (uint*)value;
+        if (_Built && 16u <= fields[6])
+        {
+            delete(*(void**)(fields + 1));
+        }
+        fields[6] = 15u;
+        fields[5] = 0u;
+        *(sbyte*)(fields + 1) = 0;
+    }
+
+    public static AllocatorHolder* AssignAllocator(AllocatorHolder* holder, Allocator* _Al)
+    {
+        return holder;
+    }
+
+    public static Allocator* CopyAllocator(Allocator* target, Allocator* other)
+    {
+        return target;
+    }
+
+    public static sbyte* AllocateBytes(SmallBuffer* buffer, uint nBytes)
+    {
+        if (nBytes > 128u)
+        {
+            AllocateHeap(buffer, nBytes);
+        }
+        else
+        {
+            *(sbyte**)buffer = (sbyte*)buffer + 4;
+        }
+        return *(sbyte**)buffer;
+    }
+
+    public static void FreeBuffer(SmallBuffer* buffer)
+    {
+        free(*(sbyte**)buffer);
+    }
+
+    public static void ConvertFromWide(HeapBuffer* buffer, ushort* psz, uint nCodePage)
+    {
+        if (psz == null)
+        {
+            *(sbyte**)buffer = null;
+            return;
+        }
+        // Reserves two bytes per wide character including the terminator, so a double-byte code
+        // page fits: "abc" needs 8 bytes. At 128 bytes or fewer, output goes wherever the buffer's
+        // pointer already points.
+        int length = lstrlenW(psz) + 1;
+        int byteCount = length * 2;
+        if (byteCount > 128)
+        {
+            sbyte* data = (sbyte*)malloc((uint)byteCount);
+            *(sbyte**)buffer = data;
+            if (data == null)
+            {
+                sr(-2147024882);
+            }
+        }
+        WideCharToMultiByte(nCodePage, 0u, psz, length, *(sbyte**)buffer, byteCount, null, null);
+    }
+
+    public static sbyte* GetRawCString(BasicString* value)
+    {
+        if (16u <= ((uint*)value)[6])
+        {
+            return *(sbyte**)((byte*)value + 4);
+        }
+        return (sbyte*)value + 4;
+    }
+
+    public static void DeallocateChars(Allocator* allocator, sbyte* _Ptr, uint count)
+    {
+        delete(_Ptr);
+    }
+
+    public static void AllocateHeap(SmallBuffer* buffer, uint nBytes)
+    {
+        sbyte* data = (sbyte*)malloc(nBytes);
+        if (data == null)
+        {
+            sr(-2147024882);
+        }
+        *(sbyte**)buffer = data;
+    }
+
+    public static uint GetMaxSize(BasicString* value)
+    {
+        return 4294967294u;
+    }
+
+    public static sbyte* AllocateChars(Allocator* allocator, uint _Count, void* hint)
+    {
+        return (sbyte*)@new(_Count);
+    }
+
+    public static uint GetMaxAllocationSize(Allocator* allocator)
+    {
+        return uint.MaxValue;
+    }
+
+    public static sbyte* AllocateRaw(uint _Count, sbyte* hint)
+    {
+        return (sbyte*)@new(_Count);
+    }
+}

@@ -6,6 +6,37 @@ using ATL;
 
 internal unsafe partial class Module
 {
+    public static uint lq;
+
+    public static bool lo;
+
+    public static byte retTemp;
+
+    /// <summary>
+    /// The 32 lowercase hex digits that Convert2Hex writes, two per digest byte.
+    /// </summary>
+    public static char[] hexDigest = new char[32];
+
+    /// <summary>
+    /// MD5's per-step additive constants, one for each of the 64 steps.
+    /// </summary>
+    private static readonly uint[] stepConstants =
+    {
+        0xd76aa478u, 0xe8c7b756u, 0x242070dbu, 0xc1bdceeeu, 0xf57c0fafu, 0x4787c62au, 0xa8304613u, 0xfd469501u,
+        0x698098d8u, 0x8b44f7afu, 0xffff5bb1u, 0x895cd7beu, 0x6b901122u, 0xfd987193u, 0xa679438eu, 0x49b40821u,
+        0xf61e2562u, 0xc040b340u, 0x265e5a51u, 0xe9b6c7aau, 0xd62f105du, 0x02441453u, 0xd8a1e681u, 0xe7d3fbc8u,
+        0x21e1cde6u, 0xc33707d6u, 0xf4d50d87u, 0x455a14edu, 0xa9e3e905u, 0xfcefa3f8u, 0x676f02d9u, 0x8d2a4c8au,
+        0xfffa3942u, 0x8771f681u, 0x6d9d6122u, 0xfde5380cu, 0xa4beea44u, 0x4bdecfa9u, 0xf6bb4b60u, 0xbebfbc70u,
+        0x289b7ec6u, 0xeaa127fau, 0xd4ef3085u, 0x04881d05u, 0xd9d4d039u, 0xe6db99e5u, 0x1fa27cf8u, 0xc4ac5665u,
+        0xf4292244u, 0x432aff97u, 0xab9423a7u, 0xfc93a039u, 0x655b59c3u, 0x8f0ccc92u, 0xffeff47du, 0x85845dd1u,
+        0x6fa87e4fu, 0xfe2ce6e0u, 0xa3014314u, 0x4e0811a1u, 0xf7537e82u, 0xbd3af235u, 0x2ad7d2bbu, 0xeb86d391u
+    };
+
+    /// <summary>
+    /// Left-rotation amounts: four per round, used in turn by the round's 16 steps.
+    /// </summary>
+    private static readonly int[] shiftAmounts = { 7, 12, 17, 22, 5, 9, 14, 20, 4, 11, 16, 23, 6, 10, 15, 21 };
+
     /// <summary>
     /// Can overlap: memmove copies correctly even when source and destination ranges share bytes.
     /// </summary>
@@ -116,6 +147,15 @@ internal unsafe partial class Module
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int RunNativeHelper(void* first, uint size, void* second);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern void sf(int implementation);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern void up(BasicString* target, BasicString* right, uint position, uint count);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static extern void sr(int hr);
 
     public static void CopyChar(sbyte* left, sbyte* right)
     {
@@ -409,6 +449,75 @@ internal unsafe partial class Module
     }
 
     /// <summary>
+    /// The MD5 block transform: mixes one 64-byte block into the four state words.
+    /// </summary>
+    public static void tw(uint* state, byte* block)
+    {
+        uint* x = stackalloc uint[16];
+        Decode(x, block, 64u);
+        uint a = state[0], b = state[1], c = state[2], d = state[3];
+        for (int step = 0; step < 64; step++)
+        {
+            int round = step >> 4;
+            uint f;
+            int word;
+            switch (round)
+            {
+                case 0:
+                    f = (b & c) | (~b & d);
+                    word = step;
+                    break;
+                case 1:
+                    f = (b & d) | (c & ~d);
+                    word = (5 * step + 1) & 15;
+                    break;
+                case 2:
+                    f = b ^ c ^ d;
+                    word = (3 * step + 5) & 15;
+                    break;
+                default:
+                    f = c ^ (b | ~d);
+                    word = (7 * step) & 15;
+                    break;
+            }
+            uint sum = a + f + x[word] + stepConstants[step];
+            int shift = shiftAmounts[round * 4 + (step & 3)];
+            a = d;
+            d = c;
+            c = b;
+            b += sum << shift | sum >> (32 - shift);
+        }
+        state[0] += a;
+        state[1] += b;
+        state[2] += c;
+        state[3] += d;
+        // The decoded words are message data; they are not left behind on the stack.
+        FillMemory((byte*)x, 0, 64u);
+    }
+
+    /// <summary>
+    /// Pads the message to 56 bytes mod 64, appends the bit count, writes the 16-byte digest and
+    /// clears the context.
+    /// </summary>
+    public static void E435OKFinal(byte* digest, E435OK_CTX* context)
+    {
+        uint* words = (uint*)context;
+        byte* bits = stackalloc byte[8];
+        Encode(bits, words + 4, 8u);
+
+        byte* padding = stackalloc byte[64];
+        FillMemory(padding, 0, 64u);
+        padding[0] = 0x80;
+        uint index = words[4] >> 3 & 63u;
+        uint padLen = index < 56u ? 56u - index : 120u - index;
+        E435OKUpdate(context, padding, padLen);
+        E435OKUpdate(context, bits, 8u);
+
+        Encode(digest, words, 16u);
+        FillMemory((byte*)context, 0, (uint)sizeof(E435OK_CTX));
+    }
+
+    /// <summary>
     /// Writes each word little-endian: 0x12345678 becomes 78 56 34 12. len counts bytes and is
     /// expected to be a multiple of 4.
     /// </summary>
@@ -466,6 +575,16 @@ internal unsafe partial class Module
             Convert2Hex(digest[i], (int)i);
         }
         return 0;
+    }
+
+    /// <summary>
+    /// Writes the byte's two lowercase hex digits at 2 * position of hexDigest.
+    /// </summary>
+    public static void Convert2Hex(byte value, int position)
+    {
+        const string digits = "0123456789abcdef";
+        hexDigest[2 * position] = digits[value >> 4];
+        hexDigest[2 * position + 1] = digits[value & 15];
     }
 
     /// <summary>

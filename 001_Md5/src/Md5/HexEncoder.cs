@@ -10,8 +10,18 @@ namespace Md5
         #region Function
 
         #region Convert
-        public void ConvertToHex(byte @string, uint inLen)
+        /// <summary>
+        /// Returns the MD5 digest of the inLen bytes at @string as 32 lowercase hex digits.
+        /// </summary>
+        public unsafe string ConvertToHex(byte* @string, uint inLen)
         {
+            E435OK_CTX context;
+            byte* digest = stackalloc byte[16];
+            Module.E435OKInit(&context);
+            Module.E435OKUpdate(&context, @string, inLen);
+            Module.E435OKFinal(digest, &context);
+            Module.MDPrint(digest);
+            return new string(Module.hexDigest);
         }
         #endregion
         #endregion

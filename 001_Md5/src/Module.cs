@@ -391,7 +391,7 @@ internal unsafe partial class Module
     /// Zeroes the two-word bit count and loads the standard MD5 initial chaining values into words
     /// 0 to 3.
     /// </summary>
-    public static void E435OKInit(E435OK_CTX* context)
+    public static void MD5Init(MD5_CTX* context)
     {
         uint* words = (uint*)context;
         words[5] = 0u;
@@ -406,7 +406,7 @@ internal unsafe partial class Module
     /// Context layout as used here: four state words, a 64-bit bit count split low (words[4]) and
     /// high (words[5]), then the pending-block buffer at byte 24. inputLen is in bytes.
     /// </summary>
-    public static void E435OKUpdate(E435OK_CTX* context, byte* input, uint inputLen)
+    public static void MD5Update(MD5_CTX* context, byte* input, uint inputLen)
     {
         uint* words = (uint*)context;
         byte* buffer = (byte*)context + 24;
@@ -431,11 +431,11 @@ internal unsafe partial class Module
         if (inputLen >= partLen)
         {
             CopyMemory(buffer + index, input, partLen);
-            tw(words, buffer);
+            MD5Transform(words, buffer);
             // Runs only while a whole 64-byte block remains from offset onward.
             for (offset = partLen; offset + 63u < inputLen; offset += 64u)
             {
-                tw(words, input + offset);
+                MD5Transform(words, input + offset);
             }
             index = 0u;
         }
@@ -451,7 +451,7 @@ internal unsafe partial class Module
     /// <summary>
     /// The MD5 block transform: mixes one 64-byte block into the four state words.
     /// </summary>
-    public static void tw(uint* state, byte* block)
+    public static void MD5Transform(uint* state, byte* block)
     {
         uint* x = stackalloc uint[16];
         Decode(x, block, 64u);
@@ -499,7 +499,7 @@ internal unsafe partial class Module
     /// Pads the message to 56 bytes mod 64, appends the bit count, writes the 16-byte digest and
     /// clears the context.
     /// </summary>
-    public static void E435OKFinal(byte* digest, E435OK_CTX* context)
+    public static void MD5Final(byte* digest, MD5_CTX* context)
     {
         uint* words = (uint*)context;
         byte* bits = stackalloc byte[8];
@@ -510,11 +510,11 @@ internal unsafe partial class Module
         padding[0] = 0x80;
         uint index = words[4] >> 3 & 63u;
         uint padLen = index < 56u ? 56u - index : 120u - index;
-        E435OKUpdate(context, padding, padLen);
-        E435OKUpdate(context, bits, 8u);
+        MD5Update(context, padding, padLen);
+        MD5Update(context, bits, 8u);
 
         Encode(digest, words, 16u);
-        FillMemory((byte*)context, 0, (uint)sizeof(E435OK_CTX));
+        FillMemory((byte*)context, 0, (uint)sizeof(MD5_CTX));
     }
 
     /// <summary>

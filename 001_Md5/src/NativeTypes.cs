@@ -34,7 +34,7 @@ internal struct HKEY__ { }
 /// pending buffer at byte 24.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-internal unsafe struct E435OK_CTX
+internal unsafe struct MD5_CTX
 {
     public fixed uint state[4];
     public fixed uint count[2];

@@ -15,11 +15,11 @@ namespace Md5
         /// </summary>
         public unsafe string ConvertToHex(byte* @string, uint inLen)
         {
-            E435OK_CTX context;
+            MD5_CTX context;
             byte* digest = stackalloc byte[16];
-            Module.E435OKInit(&context);
-            Module.E435OKUpdate(&context, @string, inLen);
-            Module.E435OKFinal(digest, &context);
+            Module.MD5Init(&context);
+            Module.MD5Update(&context, @string, inLen);
+            Module.MD5Final(digest, &context);
             Module.MDPrint(digest);
             return new string(Module.hexDigest);
         }

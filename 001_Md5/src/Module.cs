@@ -6,9 +6,9 @@ using ATL;
 
 internal unsafe partial class Module
 {
-    public static uint lq;
+    public static uint versionCheckGuard;
 
-    public static bool lo;
+    public static bool isWin9x;
 
     public static byte retTemp;
 
@@ -149,13 +149,13 @@ internal unsafe partial class Module
     public static extern int RunNativeHelper(void* first, uint size, void* second);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-    public static extern void sf(int implementation);
+    public static extern void AddLocaleReference(int implementation);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-    public static extern void up(BasicString* target, BasicString* right, uint position, uint count);
+    public static extern void AssignSubstring(BasicString* target, BasicString* right, uint position, uint count);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-    public static extern void sr(int hr);
+    public static extern void ThrowHResult(int hr);
 
     public static void CopyChar(sbyte* left, sbyte* right)
     {
@@ -198,7 +198,7 @@ internal unsafe partial class Module
     {
         int implementation = *(int*)right;
         *(int*)target = implementation;
-        sf(implementation);
+        AddLocaleReference(implementation);
         return target;
     }
 
@@ -266,7 +266,7 @@ internal unsafe partial class Module
         // yields null.
         if (source != null && copy == null)
         {
-            sr(-2147024882);
+            ThrowHResult(-2147024882);
         }
         return target;
     }
@@ -378,12 +378,12 @@ internal unsafe partial class Module
     /// </summary>
     public static void SelectThunk(void** ppThunk, void* pfnWin9x, void* pfnNT)
     {
-        if ((lq & 1u) == 0u)
+        if ((versionCheckGuard & 1u) == 0u)
         {
-            lq |= 1u;
-            lo = (GetVersion() >> 31 & 1u) != 0u;
+            versionCheckGuard |= 1u;
+            isWin9x = (GetVersion() >> 31 & 1u) != 0u;
         }
-        void* thunk = lo ? pfnWin9x : pfnNT;
+        void* thunk = isWin9x ? pfnWin9x : pfnNT;
         InterlockedExchange((int*)ppThunk, (int)thunk);
     }
 
@@ -597,7 +597,7 @@ internal unsafe partial class Module
         fields[6] = 15u;
         fields[5] = 0u;
         *(sbyte*)(fields + 1) = 0;
-        up(target, right, 0u, uint.MaxValue);
+        AssignSubstring(target, right, 0u, uint.MaxValue);
         return target;
     }
 
@@ -751,7 +751,7 @@ internal unsafe partial class Module
             *(sbyte**)buffer = data;
             if (data == null)
             {
-                sr(-2147024882);
+                ThrowHResult(-2147024882);
             }
         }
         WideCharToMultiByte(nCodePage, 0u, psz, length, *(sbyte**)buffer, byteCount, null, null);
@@ -776,7 +776,7 @@ internal unsafe partial class Module
         sbyte* data = (sbyte*)malloc(nBytes);
         if (data == null)
         {
-            sr(-2147024882);
+            ThrowHResult(-2147024882);
         }
         *(sbyte**)buffer = data;
     }

@@ -9,26 +9,24 @@ namespace Uninstaller
         [STAThread]
         public static void Main()
         {
-            int whatDidTheyClick = 0;
-            whatDidTheyClick = System.Convert.ToInt32(System.Windows.Forms.MessageBox.Show("Are you sure you want to uninstall PwdDoubleCheck.  Press 'OK' to uninstall or press 'No' to cancel. \r\n\r\nDo you wish to uninstall?", "Uninstall PwdDoubleCheck...", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Exclamation, System.Windows.Forms.MessageBoxDefaultButton.Button2));
-            // MessageBox returns DialogResult; 7 is DialogResult.No, so only an explicit No
-            // cancels. The prompt text mentions 'OK' but the buttons are Yes/No, and Button2 makes
-            // No the default.
-            if (whatDidTheyClick == 7)
+            System.Windows.Forms.DialogResult whatDidTheyClick = System.Windows.Forms.MessageBox.Show("Are you sure you want to uninstall PwdDoubleCheck.  Press 'OK' to uninstall or press 'No' to cancel. \r\n\r\nDo you wish to uninstall?", "Uninstall PwdDoubleCheck...", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Exclamation, System.Windows.Forms.MessageBoxDefaultButton.Button2);
+            // Only an explicit No cancels. The prompt text mentions 'OK' but the buttons are Yes/No,
+            // and Button2 makes No the default.
+            if (whatDidTheyClick == System.Windows.Forms.DialogResult.No)
             {
                 return;
             }
 
             try
             {
-                var localByName = Process.GetProcessesByName("PwdDoubleCheck");
-                foreach (var localProcess3 in localByName)
+                var runningProcesses = Process.GetProcessesByName("PwdDoubleCheck");
+                foreach (var runningProcess in runningProcesses)
                 {
                     // Case-sensitive compare (false = not text mode), so only an exact
                     // "PwdDoubleCheck" name is killed.
-                    if (Operators.CompareString(localProcess3.ProcessName, "PwdDoubleCheck", false) == 0)
+                    if (Operators.CompareString(runningProcess.ProcessName, "PwdDoubleCheck", false) == 0)
                     {
-                        localProcess3.Kill();
+                        runningProcess.Kill();
                     }
                 }
 
@@ -37,17 +35,16 @@ namespace Uninstaller
             {
                 // Any failure enumerating or killing is swallowed so the uninstall still proceeds.
                 ProjectData.SetProjectError(exception);
-                Exception exception1 = exception;
                 ProjectData.ClearProjectError();
             }
 
             Process localProcess = new Process();
-            var installFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
+            var systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
 
             localProcess.StartInfo.FileName = "cmd.exe";
             // /I with the product code opens the installer's maintenance screen for the installed
             // package rather than removing it silently.
-            localProcess.StartInfo.Arguments = "/C cd \"" + installFolder + "\" && MsiExec.exe /I{AA3EA5B7-2873-4E38-A957-4A222E1DDB18} && exit";
+            localProcess.StartInfo.Arguments = "/C cd \"" + systemFolder + "\" && MsiExec.exe /I{AA3EA5B7-2873-4E38-A957-4A222E1DDB18} && exit";
             localProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             localProcess.StartInfo.CreateNoWindow = true;
             localProcess.Start();
